@@ -6,14 +6,17 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml;
 using Xunit;
 
 namespace Update.Tests {
     //每个测试在自己的临时目录中运行升级程序，升级服务器由 HttpListener 代替
     public class UpdaterTests : IDisposable {
         private readonly string oldDir = Directory.GetCurrentDirectory();
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "update-test-" + Guid.NewGuid().ToString("N"));
+        private readonly string root = Path.Combine(Path.GetTempPath(), "update-test-" + Guid.NewGuid().ToString("N"));
+        private readonly string dir;
         private readonly HttpListener server = new HttpListener();
+        private readonly Dictionary<string, byte[]> served = new Dictionary<string, byte[]>();
         private readonly List<string> requested = new List<string>();
         private readonly string url;
 
@@ -25,6 +28,7 @@ namespace Update.Tests {
             server.Prefixes.Add(url);
             server.Start();
             new Thread(serve) { IsBackground = true }.Start();
+            dir = Path.Combine(root, "program");
             Directory.CreateDirectory(dir);
             Directory.SetCurrentDirectory(dir);
         }
@@ -32,21 +36,40 @@ namespace Update.Tests {
         public void Dispose() {
             server.Close();
             Directory.SetCurrentDirectory(oldDir);
-            Directory.Delete(dir, true);
+            Directory.Delete(root, true);
         }
 
         private void serve() {
             try {
                 while(true) {
                     HttpListenerContext context = server.GetContext();
+                    string path = context.Request.Url.AbsolutePath;
                     lock(requested)
-                        requested.Add(context.Request.Url.AbsolutePath);
-                    context.Response.StatusCode = 404;
-                    context.Response.Close();
+                        requested.Add(path);
+                    if(served.ContainsKey(path))
+                        context.Response.Close(served[path], false);
+                    else {
+                        context.Response.StatusCode = 404;
+                        context.Response.Close();
+                    }
                 }
             }
             catch(Exception) {
             }
+        }
+
+        private void serveVersion(string version, string files) {
+            served["/upgrade.xml"] = Encoding.UTF8.GetBytes("<upgrade><version>" + version + "</version><files>" + files + "</files></upgrade>");
+        }
+
+        private string fileEntry(string name, string fileNameNode, string folderNode) {
+            return "<file><fileurl>" + url + name + "</fileurl>" + fileNameNode + folderNode + "</file>";
+        }
+
+        private static string configValue(string name) {
+            XmlDocument config = new XmlDocument();
+            config.Load("upgrade.config");
+            return config.SelectSingleNode("config/" + name).InnerText;
         }
 
         private string runUpdater(string version, string upgrade) {
@@ -62,6 +85,38 @@ namespace Update.Tests {
         public void UpgradeSwitchedOffClosesWithoutAskingTheServer() {
             string config = runUpdater("1.0", "0");
             Assert.Empty(requested);
+            Assert.Equal(config, File.ReadAllText("upgrade.config"));
+        }
+
+        [Fact]
+        public void NewerVersionDownloadsEachValidFileInsideTheProgramFolderAndRecordsTheVersion() {
+            served["/a.txt"] = Encoding.UTF8.GetBytes("first file");
+            served["/b.dat"] = new byte[] { 0, 1, 2, 255 };
+            served["/c.txt"] = served["/d.txt"] = served["/e.txt"] = Encoding.UTF8.GetBytes("must not be saved");
+            serveVersion("1.1",
+                fileEntry("a.txt", "<filename>a.txt</filename>", "<folder></folder>")
+                + fileEntry("b.dat", "<filename>b.dat</filename>", "<folder>sub</folder>")
+                + fileEntry("c.txt", "<filename>c.txt</filename>", "")
+                + fileEntry("d.txt", "<filename></filename>", "<folder></folder>")
+                + fileEntry("e.txt", "<filename>e.txt</filename>", "<folder>../outside</folder>"));
+            runUpdater("1.0", "1");
+            Assert.Equal(new[] { "/upgrade.xml", "/a.txt", "/b.dat" }, requested);
+            Assert.Equal(served["/a.txt"], File.ReadAllBytes("a.txt"));
+            Assert.Equal(served["/b.dat"], File.ReadAllBytes(Path.Combine("sub", "b.dat")));
+            Assert.False(File.Exists("c.txt"));
+            Assert.False(Directory.Exists(Path.Combine(root, "outside")));
+            Assert.Equal("1.1", configValue("version"));
+            Assert.Equal(url + "upgrade.xml", configValue("upgradeurl"));
+            Assert.Equal("1", configValue("upgrade"));
+        }
+
+        [Fact]
+        public void SameVersionDownloadsNothingAndLeavesTheConfig() {
+            served["/a.txt"] = Encoding.UTF8.GetBytes("first file");
+            serveVersion("1.0", fileEntry("a.txt", "<filename>a.txt</filename>", "<folder></folder>"));
+            string config = runUpdater("1.0", "1");
+            Assert.Equal(new[] { "/upgrade.xml" }, requested);
+            Assert.False(File.Exists("a.txt"));
             Assert.Equal(config, File.ReadAllText("upgrade.config"));
         }
     }
