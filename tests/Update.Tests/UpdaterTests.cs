@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -13,6 +14,7 @@ namespace Update.Tests {
     //每个测试在自己的临时目录中运行升级程序，升级服务器由 HttpListener 代替
     public class UpdaterTests : IDisposable {
         private readonly string oldDir = Directory.GetCurrentDirectory();
+        private readonly string testDir = AppDomain.CurrentDomain.BaseDirectory;
         private readonly string root = Path.Combine(Path.GetTempPath(), "update-test-" + Guid.NewGuid().ToString("N"));
         private readonly string dir;
         private readonly HttpListener server = new HttpListener();
@@ -34,6 +36,8 @@ namespace Update.Tests {
         }
 
         public void Dispose() {
+            foreach(Process p in Process.GetProcessesByName(Form1.mainProcess))
+                p.Kill();
             server.Close();
             Directory.SetCurrentDirectory(oldDir);
             Directory.Delete(root, true);
@@ -72,6 +76,20 @@ namespace Update.Tests {
             return config.SelectSingleNode("config/" + name).InnerText;
         }
 
+        //启动主程序的替身，等它写下自己的进程号
+        private Process startMainProgram() {
+            File.Copy(Path.Combine(testDir, Form1.mainProcess + ".exe"), Form1.mainProcess + ".exe");
+            Process mainProgram = Process.Start(Form1.mainProcess + ".exe");
+            waitForLog(1);
+            return mainProgram;
+        }
+
+        private static string[] waitForLog(int lines) {
+            for(int i = 0; i < 50 && !(File.Exists("main-program.log") && File.ReadAllLines("main-program.log").Length >= lines); i++)
+                Thread.Sleep(100);
+            return File.ReadAllLines("main-program.log");
+        }
+
         private string runUpdater(string version, string upgrade) {
             string config = "<config><version>" + version + "</version><upgradeurl>" + url + "upgrade.xml</upgradeurl><upgrade>" + upgrade + "</upgrade></config>";
             File.WriteAllText("upgrade.config", config);
@@ -83,7 +101,9 @@ namespace Update.Tests {
 
         [Fact]
         public void UpgradeSwitchedOffClosesWithoutAskingTheServer() {
+            Process mainProgram = startMainProgram();
             string config = runUpdater("1.0", "0");
+            Assert.False(mainProgram.HasExited);
             Assert.Empty(requested);
             Assert.Equal(config, File.ReadAllText("upgrade.config"));
         }
@@ -99,7 +119,12 @@ namespace Update.Tests {
                 + fileEntry("c.txt", "<filename>c.txt</filename>", "")
                 + fileEntry("d.txt", "<filename></filename>", "<folder></folder>")
                 + fileEntry("e.txt", "<filename>e.txt</filename>", "<folder>../outside</folder>"));
+            Process mainProgram = startMainProgram();
             runUpdater("1.0", "1");
+            Assert.True(mainProgram.HasExited);
+            string[] started = waitForLog(2);
+            Assert.Equal(2, started.Length);
+            Assert.False(Process.GetProcessById(int.Parse(started[1])).HasExited);
             Assert.Equal(new[] { "/upgrade.xml", "/a.txt", "/b.dat" }, requested);
             Assert.Equal(served["/a.txt"], File.ReadAllBytes("a.txt"));
             Assert.Equal(served["/b.dat"], File.ReadAllBytes(Path.Combine("sub", "b.dat")));
@@ -114,7 +139,10 @@ namespace Update.Tests {
         public void SameVersionDownloadsNothingAndLeavesTheConfig() {
             served["/a.txt"] = Encoding.UTF8.GetBytes("first file");
             serveVersion("1.0", fileEntry("a.txt", "<filename>a.txt</filename>", "<folder></folder>"));
+            Process mainProgram = startMainProgram();
             string config = runUpdater("1.0", "1");
+            Assert.False(mainProgram.HasExited);
+            Assert.Single(waitForLog(1));
             Assert.Equal(new[] { "/upgrade.xml" }, requested);
             Assert.False(File.Exists("a.txt"));
             Assert.Equal(config, File.ReadAllText("upgrade.config"));
