@@ -148,6 +148,8 @@ namespace Update {
                 Thread.Sleep(200);
             }
             catch(Exception e) {
+                if(IsDisposed)
+                    return;
                 IAsyncResult errorResult = this.BeginInvoke(new NoParameters(cancelUpgrade));
                 while(!errorResult.IsCompleted)
                     Thread.Sleep(0);

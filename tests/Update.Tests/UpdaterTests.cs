@@ -90,9 +90,14 @@ namespace Update.Tests {
             return File.ReadAllLines("main-program.log");
         }
 
-        private string runUpdater(string version, string upgrade) {
+        private string writeConfig(string version, string upgrade) {
             string config = "<config><version>" + version + "</version><upgradeurl>" + url + "upgrade.xml</upgradeurl><upgrade>" + upgrade + "</upgrade></config>";
             File.WriteAllText("upgrade.config", config);
+            return config;
+        }
+
+        private string runUpdater(string version, string upgrade) {
+            string config = writeConfig(version, upgrade);
             Form1 form = new Form1();
             Application.Run(form);
             Assert.True(form.IsDisposed);
@@ -145,6 +150,18 @@ namespace Update.Tests {
             Assert.Single(waitForLog(1));
             Assert.Equal(new[] { "/upgrade.xml" }, requested);
             Assert.False(File.Exists("a.txt"));
+            Assert.Equal(config, File.ReadAllText("upgrade.config"));
+        }
+
+        [Fact]
+        public void UnreachableServerClosesAndExitsWithCodeZero() {
+            server.Stop();
+            string config = writeConfig("1.0", "1");
+            //测试进程不因线程中未处理的异常退出，所以像用户一样另起进程运行程序
+            Process updater = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(testDir, "Update.exe") + "\"") { UseShellExecute = false, WorkingDirectory = dir });
+            Assert.True(updater.WaitForExit(60000));
+            Assert.Equal(0, updater.ExitCode);
+            Assert.Equal(new[] { Path.Combine(dir, "upgrade.config") }, Directory.GetFileSystemEntries(dir));
             Assert.Equal(config, File.ReadAllText("upgrade.config"));
         }
     }
