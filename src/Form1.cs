@@ -23,7 +23,7 @@ namespace Update {
         }
 
         private void progress(int val) {
-            progressBar1.Value += val;
+            progressBar1.Value = Math.Min(progressBar1.Value + val, progressBar1.Maximum);
         }
 
         private void endUpgrade() {
@@ -103,6 +103,7 @@ namespace Update {
                         while(!killResult.IsCompleted)
                             Thread.Sleep(0);
                         XmlNodeList nodes = newVersionXml.SelectNodes("upgrade/files/file");
+                        bool allSaved = true;
                         if(nodes != null && nodes.Count > 0) {
                             XmlNode file_url = null;
                             XmlNode folder = null;
@@ -128,7 +129,8 @@ namespace Update {
                                     continue;
                                 }
                                 //下载文件
-                                saveFile(downFile, fileName, folderPath);
+                                if(!saveFile(downFile, fileName, folderPath))
+                                    allSaved = false;
                                 //一次进度
                                 IAsyncResult fileResult = this.BeginInvoke(new oneIntParmenters(progress), per);
                                 while(!fileResult.IsCompleted)
@@ -136,7 +138,8 @@ namespace Update {
                                 Thread.Sleep(200);
                             }
                         }
-                        if(versionNode != null) {
+                        //有文件下载失败时保留旧版本号，下次运行重新下载
+                        if(versionNode != null && allSaved) {
                             versionNode.InnerText = newVer;
                         }
                         xmldoc.Save(configFile);
@@ -156,8 +159,8 @@ namespace Update {
             }
         }
 
-        //下载文件，保存到本地
-        private void saveFile(string file, string fileName, string folder) {
+        //下载文件，保存到本地，下载或写入失败时返回 false
+        private bool saveFile(string file, string fileName, string folder) {
             try {
                 string baseDir = Path.GetFullPath(Directory.GetCurrentDirectory());
                 string path = "";
@@ -165,32 +168,35 @@ namespace Update {
                     path = fileName;
                 else {
                     if(!isUnderBase(baseDir, folder))
-                        return;
+                        return true;
                     path = folder + "\\" + fileName;
                 }
                 if(!isUnderBase(baseDir, path) || string.Equals(Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar), baseDir.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
-                    return;
+                    return true;
                 WebRequest wReq = WebRequest.Create(file);
-                HttpWebResponse wResp = (HttpWebResponse)wReq.GetResponse();
-                Encoding encoding = Encoding.GetEncoding("UTF-8");
-                if(!string.IsNullOrEmpty(folder)) {
-                    if(!Directory.Exists(folder)) {
-                        Directory.CreateDirectory(folder);
+                using(HttpWebResponse wResp = (HttpWebResponse)wReq.GetResponse()) {
+                    Encoding encoding = Encoding.GetEncoding("UTF-8");
+                    if(!string.IsNullOrEmpty(folder)) {
+                        if(!Directory.Exists(folder)) {
+                            Directory.CreateDirectory(folder);
+                        }
                     }
-                }
-                using(System.IO.Stream s = wResp.GetResponseStream()) {
-                    using(FileStream fs = File.Create(path)) {
-                        byte[] ss = new byte[1024 * 100];
-                        int re = 1;
-                        while(re > 0) {
-                            re = s.Read(ss, 0, 1024 * 10);
-                            fs.Write(ss, 0, re);
+                    using(System.IO.Stream s = wResp.GetResponseStream()) {
+                        using(FileStream fs = File.Create(path)) {
+                            byte[] ss = new byte[1024 * 100];
+                            int re = 1;
+                            while(re > 0) {
+                                re = s.Read(ss, 0, 1024 * 10);
+                                fs.Write(ss, 0, re);
+                            }
                         }
                     }
                 }
             }
             catch(Exception e) {
+                return false;
             }
+            return true;
         }
 
         //判断路径是否位于程序目录之内
@@ -242,6 +248,7 @@ namespace Update {
                 foreach(Process p in proList) {
                     if("seoking".Equals(p.ProcessName.ToLower())) {
                         p.Kill();
+                        p.WaitForExit();
                         break;
                     }
                 }

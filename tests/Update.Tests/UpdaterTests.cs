@@ -141,6 +141,18 @@ namespace Update.Tests {
         }
 
         [Fact]
+        public void FailedDownloadKeepsTheOldVersionSoTheNextRunTriesAgain() {
+            served["/a.txt"] = Encoding.UTF8.GetBytes("first file");
+            serveVersion("1.1",
+                fileEntry("missing.txt", "<filename>missing.txt</filename>", "<folder></folder>")
+                + fileEntry("a.txt", "<filename>a.txt</filename>", "<folder></folder>"));
+            runUpdater("1.0", "1");
+            Assert.Equal(new[] { "/upgrade.xml", "/missing.txt", "/a.txt" }, requested);
+            Assert.Equal(served["/a.txt"], File.ReadAllBytes("a.txt"));
+            Assert.Equal("1.0", configValue("version"));
+        }
+
+        [Fact]
         public void SameVersionDownloadsNothingAndLeavesTheConfig() {
             served["/a.txt"] = Encoding.UTF8.GetBytes("first file");
             serveVersion("1.0", fileEntry("a.txt", "<filename>a.txt</filename>", "<folder></folder>"));
