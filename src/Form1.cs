@@ -175,7 +175,6 @@ namespace Update {
                     return true;
                 WebRequest wReq = WebRequest.Create(file);
                 using(HttpWebResponse wResp = (HttpWebResponse)wReq.GetResponse()) {
-                    Encoding encoding = Encoding.GetEncoding("UTF-8");
                     if(!string.IsNullOrEmpty(folder)) {
                         if(!Directory.Exists(folder)) {
                             Directory.CreateDirectory(folder);
