@@ -245,7 +245,7 @@ namespace Update {
             try {
                 Process[] proList = Process.GetProcesses();
                 foreach(Process p in proList) {
-                    if("seoking".Equals(p.ProcessName.ToLower())) {
+                    if(mainProcess.ToLower().Equals(p.ProcessName.ToLower())) {
                         p.Kill();
                         p.WaitForExit();
                         break;
