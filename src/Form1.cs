@@ -182,11 +182,11 @@ namespace Update {
                     }
                     using(System.IO.Stream s = wResp.GetResponseStream()) {
                         using(FileStream fs = File.Create(path)) {
-                            byte[] ss = new byte[1024 * 100];
-                            int re = 1;
-                            while(re > 0) {
-                                re = s.Read(ss, 0, 1024 * 10);
-                                fs.Write(ss, 0, re);
+                            byte[] buffer = new byte[1024 * 100];
+                            int read = 1;
+                            while(read > 0) {
+                                read = s.Read(buffer, 0, 1024 * 10);
+                                fs.Write(buffer, 0, read);
                             }
                         }
                     }
